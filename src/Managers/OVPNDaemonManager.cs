@@ -6,6 +6,7 @@ namespace SynoLix.OpenVPN
     using System.Threading;
     using System.Threading.Tasks;
     using static SynoLix.Common;
+    using ResultStatus = SynoLix.Common.CustomResult.Outcome;
 
     /// <summary>
     /// OVPNDaemonManager provides a context manager (singleton) to interact with the OpenVPN daemon

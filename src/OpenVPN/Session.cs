@@ -6,7 +6,7 @@ namespace SynoLix.GUI
     using System.Windows.Controls;
     using System.Windows.Shapes;
     using MahApps.Metro.Controls;
-    using static SynoLix.API.Definitions;
+    using SynoLix.API.Definitions;
 
     /// <summary>
     /// Represents a session that encapsulates hub list, connection status, and other settings

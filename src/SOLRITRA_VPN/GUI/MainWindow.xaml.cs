@@ -873,6 +873,13 @@ namespace SynoLix
             SetLoadingState(false);
         }
         /**
+         * Set hubs list records per page from the rows per page combo box.
+         */
+        private void SetHubsListRecordsPerPage()
+        {
+            _session.hubsListRecordsPerPage = uint.Parse(((ComboBoxItem)vcComboBoxRowsPerPage.SelectedItem).Content.ToString()!);
+        }
+        /**
          * OpenVPN connection.
          */
         private async Task<bool> ConnectToVpnHubAsync(int hubId, long quickHubDuration = 0, bool keepLoadingState = false)

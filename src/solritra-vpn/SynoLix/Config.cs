@@ -421,5 +421,15 @@ namespace SynoLix
             minimizedOnly = 2,
             inactive = 3,
         }
+
+        public enum logLevelEnum
+        {
+            Off = 0,
+            Error = 1,
+            Warning = 2,
+            Information = 3,
+            Debug = 4,
+            Verbose = 5,
+        }
     }
 }

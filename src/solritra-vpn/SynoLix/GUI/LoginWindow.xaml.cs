@@ -61,24 +61,24 @@ namespace SynoLix
                         else
                         {
                             getAccountInfoResult = await API.ApiManager.I.GetAccountInfoAsync();
-                            if (getAccountInfoResult.outcome != (int)Common.CustomResult.Outcome.success)
+                            if (getAccountInfoResult.outcome != Common.CustomResult.Outcome.success)
                             {
                                 StopLoginTimer();
-                                if (getAccountInfoResult.outcome == (int)Common.CustomResult.Outcome.accountNotInitialized)
+                                if (getAccountInfoResult.outcome == Common.CustomResult.Outcome.accountNotInitialized)
                                 {
                                     Common.I.ShowErrorMsg("Please complete new user setup using SOLRITRA website");
                                 }
-                                else if (getAccountInfoResult.outcome == (int)Common.CustomResult.Outcome.tosVersionIsOld)
+                                else if (getAccountInfoResult.outcome == Common.CustomResult.Outcome.tosVersionIsOld)
                                 {
                                     Common.I.ShowErrorMsg("Please accept updated TOS using SOLRITRA website");
                                 }
-                                else if (getAccountInfoResult.outcome == (int)Common.CustomResult.Outcome.timeout)
+                                else if (getAccountInfoResult.outcome == Common.CustomResult.Outcome.timeout)
                                 {
                                     Common.I.ShowErrorMsg("Timeout reached while trying to fetch account info");
                                 }
-                                else if (getAccountInfoResult.outcome == (int)Common.CustomResult.Outcome.webRequestException)
+                                else if (getAccountInfoResult.outcome == Common.CustomResult.Outcome.webRequestException)
                                 {
-                                    if (!(getAccountInfoResult.resultObj is TaskCanceledException))
+                                    if (!(getAccountInfoResult.exception is TaskCanceledException))
                                     {
                                         Common.I.ShowErrorMsg("Unable to fetch account info", getAccountInfoResult.exception);
                                     }
@@ -187,10 +187,10 @@ namespace SynoLix
                 Auth.Authorize.I.SetAuthTokens(accessToken, refreshToken);
                 getAccountInfoResult = await API.ApiManager.I.GetAccountInfoAsync();
 
-                if (getAccountInfoResult.outcome != (int)Common.CustomResult.Outcome.success)
+                if (getAccountInfoResult.outcome != Common.CustomResult.Outcome.success)
                 {
                     Log.Debug("LoginWindow.PerformCachedLoginAsync().GetAccountInfoAsync() outcome: " + ((Common.CustomResult.Outcome)getAccountInfoResult.outcome).ToString());
-                    if (getAccountInfoResult.outcome == (int)Common.CustomResult.Outcome.webRequestException)
+                    if (getAccountInfoResult.outcome == Common.CustomResult.Outcome.webRequestException)
                     {
                         Log.Debug(getAccountInfoResult.exception, "LoginWindow.PerformCachedLoginAsync().GetAccountInfoAsync() exception");
                     }
