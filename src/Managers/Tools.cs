@@ -99,7 +99,7 @@ namespace SynoLix.OpenVPN
                     if (oneline.StartsWith(findme))
                     {
                         lines = oneline.Split(' ');
-                        if (lines.Length == 5)
+                        if (lines.Length >= 4)
                         {
                             protocol = lines[3].ToUpper() + tag;
                             break;
