@@ -1,0 +1,110 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading.Tasks;
+using SynoLix.OpenVPN;
+using Xunit;
+using static SynoLix.Common;
+using static SynoLix.OpenVPN.OVPNDaemonManager;
+
+namespace SynoLix.Tests
+{
+    /// <summary>
+    /// OVPNDaemonManager against a real openvpn management interface, called as MainWindow calls it
+    /// </summary>
+    public class OVPNDaemonManagerTests
+    {
+        [Fact]
+        public async Task ConnectsWithTheRightPasswordAndReportsTheConnectedState()
+        {
+            using OpenVpnPeers peers = new OpenVpnPeers();
+
+            await ConnectAsync(peers);
+            Assert.Equal(CustomResult.Outcome.ErrorTimeout, (await OVPNDaemonManager.I.LoginAsync("wrong password")).outcome);
+
+            // a refused login takes a new management connection, as MainWindow retries it
+            await ConnectAsync(peers);
+            Assert.Equal(CustomResult.Outcome.Ok, (await OVPNDaemonManager.I.LoginAsync(OpenVpnPeers.Password)).outcome);
+
+            ConnectionInfo info = await WaitForConnectedAsync();
+            Assert.Equal("127.0.0.1", info.remoteIpAddress);
+            Assert.Equal(peers.PeerPort.ToString(), info.remotePort);
+            Assert.Equal("UDPv4", Tools.ExtractVpnProtocol(peers.Config, info.remoteIpAddress, info.remotePort));
+        }
+
+        [Fact]
+        public async Task ByteCountsReachTheTransferInfoAndItsEvent()
+        {
+            using OpenVpnPeers peers = new OpenVpnPeers();
+            int updates = 0;
+            EventHandler<EventArgs> onUpdate = (sender, e) => updates++;
+            OVPNDaemonManager.I.TransferInfoUpdated += onUpdate;
+            try
+            {
+                await ConnectAsync(peers);
+                Assert.Equal(CustomResult.Outcome.Ok, (await OVPNDaemonManager.I.LoginAsync(OpenVpnPeers.Password)).outcome);
+
+                // the tunnel pings every second, so each second adds bytes both ways
+                TransferInfo transferInfo = OVPNDaemonManager.I.GetCachedTransferInfo();
+                Stopwatch watch = Stopwatch.StartNew();
+                while (!(transferInfo.GetDownData().Any(v => v > 0) && transferInfo.GetUpData().Any(v => v > 0)) && watch.Elapsed < TimeSpan.FromSeconds(30))
+                {
+                    await Task.Delay(500);
+                }
+                Assert.Contains(transferInfo.GetDownData(), v => v > 0);
+                Assert.Contains(transferInfo.GetUpData(), v => v > 0);
+                Assert.True(updates > 0);
+            }
+            finally
+            {
+                OVPNDaemonManager.I.TransferInfoUpdated -= onUpdate;
+            }
+        }
+
+        [Fact]
+        public async Task ExitEndsOpenVpnAndThenReportsTheLostConnection()
+        {
+            using OpenVpnPeers peers = new OpenVpnPeers();
+            await ConnectAsync(peers);
+            Assert.Equal(CustomResult.Outcome.Ok, (await OVPNDaemonManager.I.LoginAsync(OpenVpnPeers.Password)).outcome);
+
+            Assert.Equal(CustomResult.Outcome.Ok, (await OVPNDaemonManager.I.ExitDaemonAsync()).outcome);
+            Assert.True(peers.Client.WaitForExit(10000));
+
+            Stopwatch watch = Stopwatch.StartNew();
+            while (OVPNDaemonManager.I.IsConnected() && watch.Elapsed < TimeSpan.FromSeconds(5))
+            {
+                await Task.Delay(100);
+            }
+            Assert.Equal(CustomResult.Outcome.ErrorVpnConnectionInfo, (await OVPNDaemonManager.I.GetVpnConnectionInfoAsync()).outcome);
+        }
+
+        // connects as MainWindow does, retrying while openvpn opens its management port
+        private static async Task ConnectAsync(OpenVpnPeers peers)
+        {
+            CustomResult result = new CustomResult();
+            for (int retry = 0; retry < 20 && result.outcome != CustomResult.Outcome.Ok; retry++)
+            {
+                await Task.Delay(250);
+                result = OVPNDaemonManager.I.Connect("127.0.0.1", peers.ManagementPort);
+            }
+            Assert.Equal(CustomResult.Outcome.Ok, result.outcome);
+        }
+
+        // polls the state as MainWindow does while it connects
+        private static async Task<ConnectionInfo> WaitForConnectedAsync()
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.Elapsed < TimeSpan.FromSeconds(30))
+            {
+                CustomResult result = await OVPNDaemonManager.I.GetVpnConnectionInfoAsync();
+                if (result.outcome == CustomResult.Outcome.Ok && ((ConnectionInfo)result.resultObj!).status == ConnectionStatus.Connected)
+                {
+                    return (ConnectionInfo)result.resultObj;
+                }
+                await Task.Delay(500);
+            }
+            throw new TimeoutException("openvpn did not report CONNECTED");
+        }
+    }
+}
