@@ -68,6 +68,13 @@ namespace SynoLix.Tests
             await ConnectAsync(peers);
             Assert.Equal(CustomResult.Outcome.Ok, (await OVPNDaemonManager.I.LoginAsync(OpenVpnPeers.Password)).outcome);
 
+            // the byte count monitor reads the same connection once a second: exit between two of its reads
+            TaskCompletionSource updated = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            EventHandler<EventArgs> onUpdate = (sender, e) => updated.TrySetResult();
+            OVPNDaemonManager.I.TransferInfoUpdated += onUpdate;
+            await updated.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            OVPNDaemonManager.I.TransferInfoUpdated -= onUpdate;
+
             Assert.Equal(CustomResult.Outcome.Ok, (await OVPNDaemonManager.I.ExitDaemonAsync()).outcome);
             Assert.True(peers.Client.WaitForExit(10000));
 
