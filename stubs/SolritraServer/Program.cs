@@ -315,9 +315,11 @@ namespace SolritraServer
             }
         }
 
-        private static IResult GetHubRoutes(HttpRequest request)
+        /// <summary>
+        /// Starts a channel job on a hub, keyed by the hub's id
+        /// </summary>
+        private static IResult StartHubJob(int hubId, Func<HubRecord, JObject> work)
         {
-            int hubId = QueryInt(request, "vpn_hub_id") ?? 0;
             lock (_store.Lock)
             {
                 HubRecord? record = _store.FindHub(hubId);
@@ -325,15 +327,19 @@ namespace SolritraServer
                 {
                     return Failure(StatusCodes.Status404NotFound, "not_found");
                 }
-                string channel = _store.StartJob(hubId.ToString(), () =>
-                {
-                    RoutesRequestInfo result = new RoutesRequestInfo();
-                    result.status = "completed";
-                    result.hubRoutes = record.Routes;
-                    return JObject.FromObject(result);
-                });
-                return ChannelStarted(channel);
+                return ChannelStarted(_store.StartJob(hubId.ToString(), () => work(record)));
             }
+        }
+
+        private static IResult GetHubRoutes(HttpRequest request)
+        {
+            return StartHubJob(QueryInt(request, "vpn_hub_id") ?? 0, record =>
+            {
+                RoutesRequestInfo result = new RoutesRequestInfo();
+                result.status = "completed";
+                result.hubRoutes = record.Routes;
+                return JObject.FromObject(result);
+            });
         }
 
         private static async Task<IResult> ToggleHubAsync(int id, HttpRequest request)
@@ -342,104 +348,51 @@ namespace SolritraServer
             bool enabled = (bool?)body["enabled"] ?? false;
             long duration = (long?)body["duration"] ?? 0;
 
-            lock (_store.Lock)
+            return StartHubJob(id, record =>
             {
-                HubRecord? record = _store.FindHub(id);
-                if (record == null)
+                long now = Store.Now();
+                VpnHub hub = record.Hub;
+                hub.enabled = enabled ? 1 : 0;
+                record.StartedAt = enabled ? (record.StartedAt == 0 ? now : record.StartedAt) : 0;
+                // a quick hub runs for the duration it is started with
+                if (hub.quickHub == 1 && (duration > 0 || !enabled))
                 {
-                    return Failure(StatusCodes.Status404NotFound, "not_found");
+                    hub.startTime = enabled ? now : 0;
+                    hub.endTime = enabled ? now + duration : 0;
                 }
-                string channel = _store.StartJob(id.ToString(), () =>
-                {
-                    long now = Store.Now();
-                    VpnHub hub = record.Hub;
-                    hub.enabled = enabled ? 1 : 0;
-                    if (enabled && record.StartedAt == 0)
-                    {
-                        record.StartedAt = now;
-                    }
-                    if (!enabled)
-                    {
-                        record.StartedAt = 0;
-                    }
-                    if (hub.quickHub == 1)
-                    {
-                        if (enabled && duration > 0)
-                        {
-                            hub.startTime = now;
-                            hub.endTime = now + duration;
-                        }
-                        else if (!enabled)
-                        {
-                            hub.startTime = 0;
-                            hub.endTime = 0;
-                        }
-                    }
-                    return Completed("vpn_hub_toggle");
-                });
-                return ChannelStarted(channel);
-            }
+                return Completed("vpn_hub_toggle");
+            });
         }
 
         private static IResult GetHubSessions(int id)
         {
-            lock (_store.Lock)
+            return StartHubJob(id, record =>
             {
-                HubRecord? record = _store.FindHub(id);
-                if (record == null)
-                {
-                    return Failure(StatusCodes.Status404NotFound, "not_found");
-                }
-                string channel = _store.StartJob(id.ToString(), () =>
-                {
-                    JObject result = Completed("vpn_sessions");
-                    result["vpn_sessions"] = new JArray(record.Sessions.Select(s => s.DeepClone()));
-                    return result;
-                });
-                return ChannelStarted(channel);
-            }
+                JObject result = Completed("vpn_sessions");
+                result["vpn_sessions"] = new JArray(record.Sessions.Select(s => s.DeepClone()));
+                return result;
+            });
         }
 
         private static IResult GetHubInfo(int id)
         {
-            lock (_store.Lock)
+            return StartHubJob(id, record =>
             {
-                HubRecord? record = _store.FindHub(id);
-                if (record == null)
-                {
-                    return Failure(StatusCodes.Status404NotFound, "not_found");
-                }
-                string channel = _store.StartJob(id.ToString(), () =>
-                {
-                    _store.ExpireQuickHubs();
-                    bool online = record.Hub.enabled == 1;
-                    HubRequestInfo result = new HubRequestInfo();
-                    result.status = "completed";
-                    result.hubInfo.visualName = record.Hub.name;
-                    result.hubInfo.state = online ? "online" : "offline";
-                    result.hubInfo.serverZone = record.ServerZone;
-                    result.hubInfo.startedAt = online ? record.StartedAt : 0;
-                    return JObject.FromObject(result);
-                });
-                return ChannelStarted(channel);
-            }
+                _store.ExpireQuickHubs();
+                bool online = record.Hub.enabled == 1;
+                HubRequestInfo result = new HubRequestInfo();
+                result.status = "completed";
+                result.hubInfo.visualName = record.Hub.name;
+                result.hubInfo.state = online ? "online" : "offline";
+                result.hubInfo.serverZone = record.ServerZone;
+                result.hubInfo.startedAt = online ? record.StartedAt : 0;
+                return JObject.FromObject(result);
+            });
         }
 
         private static IResult GetQuickHubConfig(int id)
         {
-            lock (_store.Lock)
-            {
-                HubRecord? record = _store.FindHub(id);
-                if (record == null || record.Hub.quickHub != 1)
-                {
-                    return Failure(StatusCodes.Status404NotFound, "not_found");
-                }
-                string channel = _store.StartJob(id.ToString(), () =>
-                {
-                    return OpenVpnConfigResult(record);
-                });
-                return ChannelStarted(channel);
-            }
+            return StartHubJob(id, OpenVpnConfigResult);
         }
 
         private static IResult GetQuickHubRoutes(int id)
