@@ -267,9 +267,11 @@ namespace SolritraServer
             }
         }
 
-        private static IResult GetHubUserConfig(HttpRequest request)
+        /// <summary>
+        /// Starts a channel job on a hub client, keyed by the client's id
+        /// </summary>
+        private static IResult StartUserJob(int userId, Func<HubRecord, VpnUser, JObject> work)
         {
-            int userId = QueryInt(request, "vpn_hub_users") ?? 0;
             lock (_store.Lock)
             {
                 VpnUser? user;
@@ -278,41 +280,35 @@ namespace SolritraServer
                 {
                     return Failure(StatusCodes.Status404NotFound, "not_found");
                 }
-                string channel = _store.StartJob(userId.ToString(), () =>
-                {
-                    if (user.enabled != 1)
-                    {
-                        JObject failed = new JObject();
-                        failed["status"] = "failed";
-                        failed["type"] = "open_vpn_config";
-                        failed["error"] = "vpn_hub_user_disabled";
-                        return failed;
-                    }
-                    return OpenVpnConfigResult(record);
-                });
-                return ChannelStarted(channel);
+                return ChannelStarted(_store.StartJob(userId.ToString(), () => work(record, user)));
             }
+        }
+
+        private static IResult GetHubUserConfig(HttpRequest request)
+        {
+            return StartUserJob(QueryInt(request, "vpn_hub_users") ?? 0, (record, user) =>
+            {
+                if (user.enabled != 1)
+                {
+                    JObject failed = new JObject();
+                    failed["status"] = "failed";
+                    failed["type"] = "open_vpn_config";
+                    failed["error"] = "vpn_hub_user_disabled";
+                    return failed;
+                }
+                return OpenVpnConfigResult(record);
+            });
         }
 
         private static async Task<IResult> ToggleHubUserAsync(int userId, HttpRequest request)
         {
             JObject body = await ReadJsonBodyAsync(request);
             bool enabled = (bool?)body["enabled"] ?? false;
-            lock (_store.Lock)
+            return StartUserJob(userId, (record, user) =>
             {
-                VpnUser? user;
-                HubRecord? record = _store.FindHubOfUser(userId, out user);
-                if (record == null || user == null)
-                {
-                    return Failure(StatusCodes.Status404NotFound, "not_found");
-                }
-                string channel = _store.StartJob(userId.ToString(), () =>
-                {
-                    user.enabled = enabled ? 1 : 0;
-                    return Completed("vpn_hub_user_toggle");
-                });
-                return ChannelStarted(channel);
-            }
+                user.enabled = enabled ? 1 : 0;
+                return Completed("vpn_hub_user_toggle");
+            });
         }
 
         /// <summary>
