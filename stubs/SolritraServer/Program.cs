@@ -1,7 +1,7 @@
 // Stand-in for the SOLRITRA service (API, status channels and sign-in), which cannot be had: serves under one root
 // the three bases SOLRITRA VPN uses, /api/, /status/ and /account/, on 127.0.0.1 only. Point the client at it with
 // SOLRITRA_BASE_URL=http://127.0.0.1:5080. The replies are the client's own definitions (src/API/Definitions.cs)
-// written with Newtonsoft.Json; the sign-in is a plain OAuth code flow with PKCE that signs in the seeded account.
+// written with Newtonsoft.Json; the sign-in is a plain OAuth code flow (PKCE is not checked) that signs in the seeded account.
 using System;
 using System.Collections.Generic;
 using System.IO;
