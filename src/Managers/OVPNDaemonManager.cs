@@ -28,6 +28,12 @@ namespace SynoLix.OpenVPN
         // provides a cancellation token source specific for monitoring cancellation
         private static CancellationTokenSource _monitorCancelTokenSource;
 
+        // lets one of the byte count monitor and the requests read the shared connection at a time
+        private static readonly SemaphoreSlim _readLock = new SemaphoreSlim(1, 1);
+
+        // keeps what a request read for the byte count monitor, which parses the notifications in it
+        private static string _pendingOutput = string.Empty;
+
         // provides general transfer info stats
         private static TransferInfo _transferInfo;
         public event EventHandler<EventArgs> TransferInfoUpdated;
@@ -228,11 +234,14 @@ namespace SynoLix.OpenVPN
 
             try
             {
+                await _readLock.WaitAsync();
+
                 await _client.WriteLineAsync("signal SIGTERM");
 
                 // wait for the reply string 'SUCCESS: signal SIGTERM thrown'
                 expectedStr = "SUCCESS: signal SIGTERM thrown";
                 output = await _client.TerminatedReadAsync(expectedStr, TimeSpan.FromMilliseconds(timeout));
+                _pendingOutput += output;
 
                 if (output.Contains(expectedStr))
                 {
@@ -243,6 +252,10 @@ namespace SynoLix.OpenVPN
             {
                 result.outcome = ResultStatus.Exception;
                 result.exception = e;
+            }
+            finally
+            {
+                _readLock.Release();
             }
 
             return result;
@@ -270,6 +283,8 @@ namespace SynoLix.OpenVPN
 
             try
             {
+                await _readLock.WaitAsync();
+
                 if (!IsConnected())
                 {
                     result.outcome = ResultStatus.InvalidCall;
@@ -284,6 +299,7 @@ namespace SynoLix.OpenVPN
                 expectedStr = "END";
 
                 output = await _client.TerminatedReadAsync(expectedStr, TimeSpan.FromMilliseconds(timeout));
+                _pendingOutput += output;
                 
                 if (output.Contains(expectedStr))
                 {
@@ -376,6 +392,10 @@ namespace SynoLix.OpenVPN
                 result.outcome = ResultStatus.Exception;
                 result.exception = e;
             }
+            finally
+            {
+                _readLock.Release();
+            }
 
             return result;
         }
@@ -399,12 +419,22 @@ namespace SynoLix.OpenVPN
             Serilog.Log.Verbose("OVPNDaemonManager.MonitorByteCount(): starting monitoring");
 
             _transferInfo.ResetState();
+            _pendingOutput = string.Empty;
 
             while (IsConnected() && !_monitorCancelTokenSource.IsCancellationRequested)
             {
                 try
                 {
-                    output = await _client.ReadAsync(TimeSpan.FromMilliseconds(1));
+                    await _readLock.WaitAsync();
+                    try
+                    {
+                        output = _pendingOutput + await _client.ReadAsync(TimeSpan.FromMilliseconds(1));
+                        _pendingOutput = string.Empty;
+                    }
+                    finally
+                    {
+                        _readLock.Release();
+                    }
                     
                     // default values assigned to zero
                     diffValueUp = diffValueDown = 0;

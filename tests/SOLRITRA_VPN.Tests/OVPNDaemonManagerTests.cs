@@ -33,7 +33,7 @@ namespace SynoLix.Tests
         }
 
         [Fact]
-        public async Task ByteCountsReachTheTransferInfoAndItsEvent()
+        public async Task ByteCountsReachTheTransferInfoAndItsEventWhileTheStateIsPolled()
         {
             using OpenVpnPeers peers = new OpenVpnPeers();
             int updates = 0;
@@ -44,12 +44,13 @@ namespace SynoLix.Tests
                 await ConnectAsync(peers);
                 Assert.Equal(CustomResult.Outcome.Ok, (await OVPNDaemonManager.I.LoginAsync(OpenVpnPeers.Password)).outcome);
 
-                // the tunnel pings every second, so each second adds bytes both ways
+                // the tunnel pings every second, so each second adds bytes both ways; meanwhile the state is polled on
+                // the connection that the byte count monitor reads, and every poll gets its reply
                 TransferInfo transferInfo = OVPNDaemonManager.I.GetCachedTransferInfo();
                 Stopwatch watch = Stopwatch.StartNew();
                 while (!(transferInfo.GetDownData().Any(v => v > 0) && transferInfo.GetUpData().Any(v => v > 0)) && watch.Elapsed < TimeSpan.FromSeconds(30))
                 {
-                    await Task.Delay(500);
+                    Assert.Equal(CustomResult.Outcome.Ok, (await OVPNDaemonManager.I.GetVpnConnectionInfoAsync()).outcome);
                 }
                 Assert.Contains(transferInfo.GetDownData(), v => v > 0);
                 Assert.Contains(transferInfo.GetUpData(), v => v > 0);
@@ -68,7 +69,7 @@ namespace SynoLix.Tests
             await ConnectAsync(peers);
             Assert.Equal(CustomResult.Outcome.Ok, (await OVPNDaemonManager.I.LoginAsync(OpenVpnPeers.Password)).outcome);
 
-            // the byte count monitor reads the same connection once a second: exit between two of its reads
+            // exit once the byte count monitor runs, which reads the same connection
             TaskCompletionSource updated = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             EventHandler<EventArgs> onUpdate = (sender, e) => updated.TrySetResult();
             OVPNDaemonManager.I.TransferInfoUpdated += onUpdate;
