@@ -25,7 +25,7 @@ namespace SynoLix.OpenVPN
             // Use '.' to resolve to local computer
             try
             {
-                _client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut);
+                _client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
             }
             catch (Exception e)
             {
@@ -98,8 +98,9 @@ namespace SynoLix.OpenVPN
         /// Sends a start command to the OpenVPN service via the named pipe
         /// </summary>
         /// <param name="cmd">start command to send</param>
+        /// <param name="timeout">integer timeout value; default value is 2000 ms</param>
         /// <returns>CustomResult; on success, resultObj holds the process id</returns>
-        public async Task<CustomResult> StartOpenVPNInstanceAsync(string cmd)
+        public async Task<CustomResult> StartOpenVPNInstanceAsync(string cmd, int timeout = 2000)
         {
             // set default results
             CustomResult result = new CustomResult();
@@ -116,8 +117,8 @@ namespace SynoLix.OpenVPN
 
             result.outcome = ResultStatus.TimedOut;
 
-            // reset and refresh cancellation token
-            _cancelTokenSource.TryReset();
+            // refresh cancellation token, cancelled after the timeout
+            _cancelTokenSource = new CancellationTokenSource(timeout);
 
             Serilog.Log.Debug("OVPNServiceManager.StartOpenVPNInstanceAsync(), cmd={@cmd}", cmd);
 
@@ -169,6 +170,10 @@ namespace SynoLix.OpenVPN
                         }
                     }
                 }
+            }
+            catch (OperationCanceledException)
+            {
+                // no reply within the timeout
             }
             catch (Exception e)
             {
