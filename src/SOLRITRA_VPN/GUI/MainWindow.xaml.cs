@@ -184,7 +184,7 @@ namespace SynoLix
                 }
                 catch(Exception ex)
                 {
-
+                    SetLoadingState(false);
                 }
             }
         }
@@ -205,7 +205,7 @@ namespace SynoLix
             }
             catch (Exception ex)
             {
-
+                SetLoadingState(false);
             }
         }
         /**
