@@ -444,7 +444,6 @@ namespace SynoLix
                 currentHubId = _session.vpnConnectionStatus.connectedHub.id;
             }
             callResult = await ApiManager.I.GetVpnHubsListAsync(0, _session.hubsListRecordsPerPage, currentHubId, searchStr);
-            _session.hubsRequestInfo = (HubsRequestInfo?)callResult.resultObj;
             if (callResult.outcome == Common.CustomResult.Outcome.ErrorTimeout)
             {
                 Common.I.ShowErrorMsg("Timeout reached while trying to fetch VPN hubs list");
@@ -455,6 +454,7 @@ namespace SynoLix
                 Common.I.ShowErrorMsg("Unable to fetch VPN hubs list", callResult.exception);
                 return;
             }
+            _session.hubsRequestInfo = (HubsRequestInfo?)callResult.resultObj;
             PopulateVpnHubsList(1, _session.hubsListRecordsPerPage, searchStr);
         }
         /**
@@ -498,7 +498,6 @@ namespace SynoLix
             }
             SetLoadingState(true);
             callResult = await ApiManager.I.GetVpnHubsListAsync(_session.hubsListRecordsPerPage * (_session.currentHubsListPage - 2), _session.hubsListRecordsPerPage, currentHubId, vcTextBoxHubListSearch.Text);
-            _session.hubsRequestInfo = (HubsRequestInfo?)callResult.resultObj;
             if (callResult.outcome == Common.CustomResult.Outcome.ErrorTimeout)
             {
                 SetLoadingState(false);
@@ -511,6 +510,7 @@ namespace SynoLix
                 Common.I.ShowErrorMsg("Unable to fetch VPN hubs list", callResult.exception);
                 return;
             }
+            _session.hubsRequestInfo = (HubsRequestInfo?)callResult.resultObj;
             PopulateVpnHubsList(((_session.hubsListRecordsPerPage * (_session.currentHubsListPage - 2)) + 1), _session.hubsListRecordsPerPage);
             SetLoadingState(false);
         }
@@ -548,7 +548,6 @@ namespace SynoLix
             }
             SetLoadingState(true);
             callResult = await ApiManager.I.GetVpnHubsListAsync(_session.hubsListRecordsPerPage * _session.currentHubsListPage, _session.hubsListRecordsPerPage, currentHubId, vcTextBoxHubListSearch.Text);
-            _session.hubsRequestInfo = (HubsRequestInfo?)callResult.resultObj;
             if (callResult.outcome == Common.CustomResult.Outcome.ErrorTimeout)
             {
                 SetLoadingState(false);
@@ -561,6 +560,7 @@ namespace SynoLix
                 Common.I.ShowErrorMsg("Unable to fetch VPN hubs list", callResult.exception);
                 return;
             }
+            _session.hubsRequestInfo = (HubsRequestInfo?)callResult.resultObj;
             PopulateVpnHubsList(((_session.hubsListRecordsPerPage * _session.currentHubsListPage) + 1), _session.hubsListRecordsPerPage);
             SetLoadingState(false);
         }
@@ -2138,6 +2138,7 @@ namespace SynoLix
                     internalGuiHubObj.stackPanelHub.Children.Clear();
                     internalGuiHubObj.stackPanelHubNameAndQC.Children.Clear();
                     internalGuiHubObj.wrapPanelHub.Children.Clear();
+                    internalGuiHubObj.stackPanelQuickTimer.Children.Clear();
                     vcGridConnectedHubsList.RowDefinitions.Add(internalGuiHubObj.rowDefinition);
                     internalGuiHubObj.borderHover.SetValue(Grid.ColumnSpanProperty, 5);
                     internalGuiHubObj.borderHover.SetValue(Grid.RowProperty, 0);
