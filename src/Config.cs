@@ -310,8 +310,8 @@ namespace SynoLix
                 xmlDoc.SelectSingleNode("/config/settings/minimizedNotificationShown").InnerText = Convert.ToInt32(minimizedNotificationShown).ToString();
 
                 xmlDoc.SelectSingleNode("/config/logging/enabled").InnerText = Convert.ToInt32(loggingEnabled).ToString();
-                xmlDoc.SelectSingleNode("/config/logging/level").InnerText = Convert.ToInt32(logLevel).ToString();
-                xmlDoc.SelectSingleNode("/config/logging/fileSize").InnerText = Convert.ToInt64(logFileSize).ToString();
+                xmlDoc.SelectSingleNode("/config/logging/level").InnerText = logLevel.ToString();
+                xmlDoc.SelectSingleNode("/config/logging/fileSize").InnerText = logFileSize.ToString();
 
                 xmlDoc.Save(configPath);
             }

@@ -189,7 +189,7 @@ namespace SynoLix
 
                 if (getAccountInfoResult.outcome != Common.CustomResult.Outcome.success)
                 {
-                    Log.Debug("LoginWindow.PerformCachedLoginAsync().GetAccountInfoAsync() outcome: " + ((Common.CustomResult.Outcome)getAccountInfoResult.outcome).ToString());
+                    Log.Debug("LoginWindow.PerformCachedLoginAsync().GetAccountInfoAsync() outcome: " + getAccountInfoResult.outcome.ToString());
                     if (getAccountInfoResult.outcome == Common.CustomResult.Outcome.webRequestException)
                     {
                         Log.Debug(getAccountInfoResult.exception, "LoginWindow.PerformCachedLoginAsync().GetAccountInfoAsync() exception");
