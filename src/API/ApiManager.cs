@@ -91,7 +91,6 @@ namespace SynoLix.API
         {
             bool retVal = false;
             string responseContent = string.Empty;
-            JToken jtoken;
 
             try
             {
@@ -106,7 +105,7 @@ namespace SynoLix.API
                     // SOLRITRA doesn't publicly expose a REST endpoint which can be used to validate availability,
                     // but the root URL / Homepage does return JSON which contains a 'build' property that
                     // isn't available anywhere else.  Check for the existence of that property
-                    if (JObject.Parse(responseContent.ToLower()).TryGetValue("build", out jtoken))
+                    if (JObject.Parse(responseContent.ToLower()).TryGetValue("build", out _))
                     {
                         retVal = true;
                     }
@@ -135,8 +134,7 @@ namespace SynoLix.API
                     responseContent = await response.Content.ReadAsStringAsync();
                     Log.Verbose($"ApiManager.GetServerTimeAsync(), response.Content: {responseContent}", responseContent);
 
-                    ServerInfo serverInfo = JsonConvert.DeserializeObject<ServerInfo>(responseContent);
-                    result.resultObj = serverInfo;
+                    result.resultObj = JsonConvert.DeserializeObject<ServerInfo>(responseContent);
                     result.outcome = Common.CustomResult.Outcome.Successful;
                 }
             }

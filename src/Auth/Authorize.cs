@@ -80,7 +80,7 @@ namespace SynoLix.Auth
         }
 
         /// <summary>
-        /// _cancelTokenSouceを初期化する
+        /// _cancelTokenSourceを初期化する
         /// </summary>
         public void ResetCancelToken()
         {
@@ -112,9 +112,7 @@ namespace SynoLix.Auth
 
             var httpServer = new HttpListener();
 
-            uint redirectPort = 65535;
-
-            redirectPort = Common.GetUnusedPort();
+            uint redirectPort = Common.GetUnusedPort();
 
             string redirectUri = $"http://127.0.0.1:{redirectPort}/";
 
