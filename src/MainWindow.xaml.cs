@@ -213,22 +213,22 @@ namespace SynoLix
          */
         private int GetCurrentHubsListRow()
         {
-            int row1 = -1;
-            int row2 = 0;
-            Point mouse_position;
+            int hoveredRow = -1;
+            int rowIndex = 0;
+            Point mousePosition;
             double bound = 0;
-            mouse_position = Mouse.GetPosition(vcGridInactiveHubsList);
+            mousePosition = Mouse.GetPosition(vcGridInactiveHubsList);
             foreach (var rowDef in vcGridInactiveHubsList.RowDefinitions)
             {
                 bound += rowDef.ActualHeight;
-                if (bound >= mouse_position.Y) { break; }
-                row2++;
+                if (bound >= mousePosition.Y) { break; }
+                rowIndex++;
             }
-            if (vcGridInactiveHubsList.RowDefinitions.Count > 0 && bound >= mouse_position.Y)
+            if (vcGridInactiveHubsList.RowDefinitions.Count > 0 && bound >= mousePosition.Y)
             {
-                row1 = row2;
+                hoveredRow = rowIndex;
             }
-            return row1;
+            return hoveredRow;
         }
         /**
          * Hubs list search textbox changed event.
@@ -614,7 +614,7 @@ namespace SynoLix
         {
             List<InternalGuiHubObj> internalHubsList = new List<InternalGuiHubObj>();
             int hubId = 0;
-            string[] tempArr;
+            string[] descriptionLines;
             for (int i = 0; i < hubsRequestInfo.vpnHubs.Count; i++)
             {
                 hubId = hubsRequestInfo.vpnHubs[i].id;
@@ -708,8 +708,8 @@ namespace SynoLix
                     internalGuiHubObj.labelHubDescription = labelHubDescription;
                     TextBlock textBlockHubDescription = new TextBlock();
                     textBlockHubDescription.TextTrimming = TextTrimming.CharacterEllipsis;
-                    tempArr = hubsRequestInfo.vpnHubs[i].description.Split("\n", StringSplitOptions.RemoveEmptyEntries);
-                    textBlockHubDescription.Text = tempArr[0];
+                    descriptionLines = hubsRequestInfo.vpnHubs[i].description.Split("\n", StringSplitOptions.RemoveEmptyEntries);
+                    textBlockHubDescription.Text = descriptionLines[0];
                     textBlockHubDescription.ToolTip = hubsRequestInfo.vpnHubs[i].description;
                     labelHubDescription.Content = textBlockHubDescription;
                     internalGuiHubObj.textBlockHubDescription = textBlockHubDescription;
@@ -894,7 +894,7 @@ namespace SynoLix
             string ovpnLogFilePath = Path.Combine(Config.I.GetConfigBasePath(), "logs", "OpenVPN_log.txt");
             string ovpnMngPassFilePath = _session.ovpnMngPassFilePath;
             string ovpnMngPass = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
-            string temp = string.Empty;
+            string ovpnLogArgs = string.Empty;
             long dataRemainingByteCount = -1;
             OVPNServiceManager serviceManager = new OVPNServiceManager("openvpn\\service");
             Common.CustomResult vpnConfigResult = new Common.CustomResult();
@@ -1149,10 +1149,10 @@ namespace SynoLix
                 }
                 // start process with config
                 ovpnMngPort = Common.GetUnusedPort();
-                temp = string.Empty;
+                ovpnLogArgs = string.Empty;
                 if (Config.I.logLevel == (int)Config.logLevelEnum.Off)
                 {
-                    temp = " --log \"" + ovpnLogFilePath + "\" --verb 3 --mute 10";
+                    ovpnLogArgs = " --log \"" + ovpnLogFilePath + "\" --verb 3 --mute 10";
                 }
                 Serilog.Log.Verbose("ovpnWorkingDir: " + ovpnWorkingDir);
                 Serilog.Log.Verbose("ovpnConfigFilePath: " + ovpnConfigFilePath);
@@ -1166,7 +1166,7 @@ namespace SynoLix
                         Serilog.Log.Debug($"MainWindow.ConnectToVpnHubAsync().StartOpenVPNInstanceAsync() outcome: {callResult.outcome}, retry #{retryCount}");
                     }
                     callResult.ResetState();
-                    callResult = await serviceManager.StartOpenVPNInstanceAsync($"{ovpnWorkingDir} \0 --config \"{ovpnConfigFilePath}\" --management {"127.0.0.1"} {ovpnMngPort} \"{ovpnMngPassFilePath}\"{temp} --management-hold \0 {ovpnMngPass} \0");
+                    callResult = await serviceManager.StartOpenVPNInstanceAsync($"{ovpnWorkingDir} \0 --config \"{ovpnConfigFilePath}\" --management 127.0.0.1 {ovpnMngPort} \"{ovpnMngPassFilePath}\"{ovpnLogArgs} --management-hold \0 {ovpnMngPass} \0");
                     if (callResult.outcome == Common.CustomResult.Outcome.Ok)
                     {
                         break;
@@ -1493,7 +1493,6 @@ namespace SynoLix
         {
             bool? result = null;
             string mngPassPath = _session.ovpnMngPassFilePath;
-            string fileContents = string.Empty;
             if (killAllInstances)
             {
                 if (Common.IsProcessRunning("openvpn"))
@@ -1503,8 +1502,7 @@ namespace SynoLix
                         // check if password file exists
                         if (File.Exists(mngPassPath))
                         {
-                            fileContents = GetFileContents(mngPassPath);
-                            result = await TryToCloseOpenVPNDaemonAsync("127.0.0.1", Config.I.autoconnectLastPort, fileContents);
+                            result = await TryToCloseOpenVPNDaemonAsync("127.0.0.1", Config.I.autoconnectLastPort, GetFileContents(mngPassPath));
                             if (result == false)
                             {
                                 result = await Common.I.TaskKillProcessByNameAsync("openvpn");
@@ -1526,8 +1524,7 @@ namespace SynoLix
                         // check if password file exists
                         if (File.Exists(mngPassPath))
                         {
-                            fileContents = GetFileContents(mngPassPath);
-                            result = await TryToCloseOpenVPNDaemonAsync("127.0.0.1", Config.I.autoconnectLastPort, fileContents);
+                            result = await TryToCloseOpenVPNDaemonAsync("127.0.0.1", Config.I.autoconnectLastPort, GetFileContents(mngPassPath));
                             if (result == false)
                             {
                                 result = await Common.I.TaskKillProcessByPidAsync(Config.I.autoconnectLastPid);
@@ -2207,9 +2204,8 @@ namespace SynoLix
                 callResult.resultObj = 0;
                 if (vpnHub.startTime != 0 && vpnHub.endTime != 0)
                 {
-                    long endTime = vpnHub.endTime;
                     long curTime = await GetCurrentTimeAsync();
-                    timerValue = (int)(endTime - curTime);
+                    timerValue = (int)(vpnHub.endTime - curTime);
                     if (timerValue > 0)
                     {
                         callResult.resultObj = timerValue;
@@ -2232,7 +2228,7 @@ namespace SynoLix
             }
             else if (callResult.outcome == Common.CustomResult.Outcome.ErrorException)
             {
-                Serilog.Log.Debug(callResult.exception, "GetHubUserInfoAsync(), exception");
+                Serilog.Log.Debug(callResult.exception, "GetCurrentTimeAsync(), exception");
             }
             if(serverTime == 0)
             {
@@ -3512,7 +3508,7 @@ namespace SynoLix
                 {
                     if(ulong.TryParse(vcTextBoxSettingsLogFileSize.Text, out userValue))
                     {
-                        if(userValue > 1073741824 || userValue < 102400)
+                        if(userValue > Config.maxLogFileSize || userValue < Config.minLogFileSize)
                         {
                             vcTextBlockSettingsFileSizeError.Text = vcTextBoxSettingsLogFileSize.ToolTip.ToString();
                             vcLabelSettingsFileSizeError.Visibility = Visibility.Visible;
