@@ -231,32 +231,20 @@ namespace SynoLix
             }
 
             /// <summary>
-            /// Provides the outcomes; each outcome once, with the other names it is known by as aliases
+            /// Provides the outcomes
             /// </summary>
             public enum Outcome
             {
                 Failed = 0,
                 Ok,
-                Successful = Ok,
-                Success = Ok,
-                success = Ok,
-                ErrorTimeout,
-                TimedOut = ErrorTimeout,
-                timeout = ErrorTimeout,
-                ErrorException,
-                Exception = ErrorException,
-                webRequestException = ErrorException,
+                TimedOut,
+                Exception,
                 ErrorVpnHubClientAccess,
-                VpnUserDoesntExist = ErrorVpnHubClientAccess,
                 ErrorVpnHubClientDisabled,
-                VpnUserDisabled = ErrorVpnHubClientDisabled,
                 ErrorVpnConnectionInfo,
-                InvalidCall = ErrorVpnConnectionInfo,
                 ErrorRemoteOpenVPN,
                 AccountAcceptTos,
-                tosVersionIsOld = AccountAcceptTos,
                 AccountAcceptTosTc,
-                accountNotInitialized = AccountAcceptTosTc,
                 ApiLoginNeeded,
             }
         }

@@ -61,22 +61,22 @@ namespace SynoLix
                         else
                         {
                             getAccountInfoResult = await API.ApiManager.I.GetAccountInfoAsync();
-                            if (getAccountInfoResult.outcome != Common.CustomResult.Outcome.success)
+                            if (getAccountInfoResult.outcome != Common.CustomResult.Outcome.Ok)
                             {
                                 StopLoginTimer();
-                                if (getAccountInfoResult.outcome == Common.CustomResult.Outcome.accountNotInitialized)
+                                if (getAccountInfoResult.outcome == Common.CustomResult.Outcome.AccountAcceptTosTc)
                                 {
                                     Common.I.ShowErrorMsg("Please complete new user setup using SOLRITRA website");
                                 }
-                                else if (getAccountInfoResult.outcome == Common.CustomResult.Outcome.tosVersionIsOld)
+                                else if (getAccountInfoResult.outcome == Common.CustomResult.Outcome.AccountAcceptTos)
                                 {
                                     Common.I.ShowErrorMsg("Please accept updated TOS using SOLRITRA website");
                                 }
-                                else if (getAccountInfoResult.outcome == Common.CustomResult.Outcome.timeout)
+                                else if (getAccountInfoResult.outcome == Common.CustomResult.Outcome.TimedOut)
                                 {
                                     Common.I.ShowErrorMsg("Timeout reached while trying to fetch account info");
                                 }
-                                else if (getAccountInfoResult.outcome == Common.CustomResult.Outcome.webRequestException)
+                                else if (getAccountInfoResult.outcome == Common.CustomResult.Outcome.Exception)
                                 {
                                     if (!(getAccountInfoResult.exception is TaskCanceledException))
                                     {
@@ -187,10 +187,10 @@ namespace SynoLix
                 Auth.Authorize.I.SetAuthTokens(accessToken, refreshToken);
                 getAccountInfoResult = await API.ApiManager.I.GetAccountInfoAsync();
 
-                if (getAccountInfoResult.outcome != Common.CustomResult.Outcome.success)
+                if (getAccountInfoResult.outcome != Common.CustomResult.Outcome.Ok)
                 {
                     Log.Debug("LoginWindow.PerformCachedLoginAsync().GetAccountInfoAsync() outcome: " + getAccountInfoResult.outcome.ToString());
-                    if (getAccountInfoResult.outcome == Common.CustomResult.Outcome.webRequestException)
+                    if (getAccountInfoResult.outcome == Common.CustomResult.Outcome.Exception)
                     {
                         Log.Debug(getAccountInfoResult.exception, "LoginWindow.PerformCachedLoginAsync().GetAccountInfoAsync() exception");
                     }

@@ -444,12 +444,12 @@ namespace SynoLix
                 currentHubId = _session.vpnConnectionStatus.connectedHub.id;
             }
             callResult = await ApiManager.I.GetVpnHubsListAsync(0, _session.hubsListRecordsPerPage, currentHubId, searchStr);
-            if (callResult.outcome == Common.CustomResult.Outcome.ErrorTimeout)
+            if (callResult.outcome == Common.CustomResult.Outcome.TimedOut)
             {
                 Common.I.ShowErrorMsg("Timeout reached while trying to fetch VPN hubs list");
                 return;
             }
-            if (callResult.outcome == Common.CustomResult.Outcome.ErrorException)
+            if (callResult.outcome == Common.CustomResult.Outcome.Exception)
             {
                 Common.I.ShowErrorMsg("Unable to fetch VPN hubs list", callResult.exception);
                 return;
@@ -498,13 +498,13 @@ namespace SynoLix
             }
             SetLoadingState(true);
             callResult = await ApiManager.I.GetVpnHubsListAsync(_session.hubsListRecordsPerPage * (_session.currentHubsListPage - 2), _session.hubsListRecordsPerPage, currentHubId, vcTextBoxHubListSearch.Text);
-            if (callResult.outcome == Common.CustomResult.Outcome.ErrorTimeout)
+            if (callResult.outcome == Common.CustomResult.Outcome.TimedOut)
             {
                 SetLoadingState(false);
                 Common.I.ShowErrorMsg("Timeout reached while trying to fetch VPN hubs list");
                 return;
             }
-            if (callResult.outcome == Common.CustomResult.Outcome.ErrorException)
+            if (callResult.outcome == Common.CustomResult.Outcome.Exception)
             {
                 SetLoadingState(false);
                 Common.I.ShowErrorMsg("Unable to fetch VPN hubs list", callResult.exception);
@@ -548,13 +548,13 @@ namespace SynoLix
             }
             SetLoadingState(true);
             callResult = await ApiManager.I.GetVpnHubsListAsync(_session.hubsListRecordsPerPage * _session.currentHubsListPage, _session.hubsListRecordsPerPage, currentHubId, vcTextBoxHubListSearch.Text);
-            if (callResult.outcome == Common.CustomResult.Outcome.ErrorTimeout)
+            if (callResult.outcome == Common.CustomResult.Outcome.TimedOut)
             {
                 SetLoadingState(false);
                 Common.I.ShowErrorMsg("Timeout reached while trying to fetch VPN hubs list");
                 return;
             }
-            if (callResult.outcome == Common.CustomResult.Outcome.ErrorException)
+            if (callResult.outcome == Common.CustomResult.Outcome.Exception)
             {
                 SetLoadingState(false);
                 Common.I.ShowErrorMsg("Unable to fetch VPN hubs list", callResult.exception);
@@ -1049,11 +1049,11 @@ namespace SynoLix
                 {
                     Common.I.ShowErrorMsg("Client is disabled for this hub");
                 }
-                else if (vpnConfigResult.outcome == Common.CustomResult.Outcome.ErrorTimeout)
+                else if (vpnConfigResult.outcome == Common.CustomResult.Outcome.TimedOut)
                 {
                     Common.I.ShowErrorMsg("Timeout reached while trying to fetch VPN hub configuration file");
                 }
-                else if (vpnConfigResult.outcome == Common.CustomResult.Outcome.ErrorException)
+                else if (vpnConfigResult.outcome == Common.CustomResult.Outcome.Exception)
                 {
                     Common.I.ShowErrorMsg("Unable to fetch VPN hub configuration file", vpnConfigResult.exception);
                 }
@@ -1095,11 +1095,11 @@ namespace SynoLix
                 }
                 if (callResult.outcome != Common.CustomResult.Outcome.Ok)
                 {
-                    if (callResult.outcome == Common.CustomResult.Outcome.ErrorTimeout)
+                    if (callResult.outcome == Common.CustomResult.Outcome.TimedOut)
                     {
                         Common.I.ShowErrorMsg("Timeout reached while trying to turn VPN hub on");
                     }
-                    else if (callResult.outcome == Common.CustomResult.Outcome.ErrorException)
+                    else if (callResult.outcome == Common.CustomResult.Outcome.Exception)
                     {
                         Common.I.ShowErrorMsg("Unable to turn selected VPN hub on", callResult.exception);
                     }
@@ -1310,7 +1310,7 @@ namespace SynoLix
                             {
                                 Common.I.ShowErrorMsg("OpenVPN daemon communication error (status)");
                             }
-                            else if (callResult.outcome == Common.CustomResult.Outcome.ErrorException)
+                            else if (callResult.outcome == Common.CustomResult.Outcome.Exception)
                             {
                                 Common.I.ShowErrorMsg("OpenVPN daemon communication error (status)", callResult.exception);
                             }
@@ -1321,7 +1321,7 @@ namespace SynoLix
                             {
                                 Common.I.ShowErrorMsg("OpenVPN daemon communication error (login)");
                             }
-                            else if (callResult.outcome == Common.CustomResult.Outcome.ErrorException)
+                            else if (callResult.outcome == Common.CustomResult.Outcome.Exception)
                             {
                                 Common.I.ShowErrorMsg("OpenVPN daemon communication error (login)", callResult.exception);
                             }
@@ -1332,7 +1332,7 @@ namespace SynoLix
                             {
                                 Common.I.ShowErrorMsg("OpenVPN daemon communication error (connect)");
                             }
-                            else if (callResult.outcome == Common.CustomResult.Outcome.ErrorException)
+                            else if (callResult.outcome == Common.CustomResult.Outcome.Exception)
                             {
                                 Common.I.ShowErrorMsg("OpenVPN daemon communication error (connect)", callResult.exception);
                             }
@@ -1344,7 +1344,7 @@ namespace SynoLix
                         {
                             Common.I.ShowErrorMsg("OpenVPN daemon communication error (connect)");
                         }
-                        else if (callResult.outcome == Common.CustomResult.Outcome.ErrorException)
+                        else if (callResult.outcome == Common.CustomResult.Outcome.Exception)
                         {
                             Common.I.ShowErrorMsg("OpenVPN daemon communication error (connect)", callResult.exception);
                         }
@@ -1358,7 +1358,7 @@ namespace SynoLix
                     {
                         Common.I.ShowErrorMsg("OpenVPN interactive service communication error");
                     }
-                    else if (callResult.outcome == Common.CustomResult.Outcome.ErrorException)
+                    else if (callResult.outcome == Common.CustomResult.Outcome.Exception)
                     {
                         Common.I.ShowErrorMsg("OpenVPN interactive service communication error", callResult.exception);
                     }
@@ -1370,7 +1370,7 @@ namespace SynoLix
                 {
                     Common.I.ShowErrorMsg("Unable to connect to OpenVPN interactive service");
                 }
-                else if (callResult.outcome == Common.CustomResult.Outcome.ErrorException)
+                else if (callResult.outcome == Common.CustomResult.Outcome.Exception)
                 {
                     if (callResult.exception is System.TimeoutException)
                     {
@@ -1434,7 +1434,7 @@ namespace SynoLix
                     OVPNDaemonManager.I.Disconnect();
                     result = true;
                 }
-                else if (callResult.outcome == Common.CustomResult.Outcome.ErrorException)
+                else if (callResult.outcome == Common.CustomResult.Outcome.Exception)
                 {
                     Serilog.Log.Debug(callResult.exception, "MainWindow.TryToCloseOpenVPNDaemonAsync().ExitDaemonAsync() exception");
                 }
@@ -1457,7 +1457,7 @@ namespace SynoLix
                             OVPNDaemonManager.I.Disconnect();
                             result = true;
                         }
-                        else if (callResult.outcome == Common.CustomResult.Outcome.ErrorException)
+                        else if (callResult.outcome == Common.CustomResult.Outcome.Exception)
                         {
                             Serilog.Log.Debug(callResult.exception, "MainWindow.TryToCloseOpenVPNDaemonAsync().ExitDaemonAsync() exception");
                         }
@@ -1466,7 +1466,7 @@ namespace SynoLix
                             Serilog.Log.Debug("MainWindow.TryToCloseOpenVPNDaemonAsync().ExitDaemonAsync() outcome: " + callResult.outcome.ToString());
                         }
                     }
-                    else if (callResult.outcome == Common.CustomResult.Outcome.ErrorException)
+                    else if (callResult.outcome == Common.CustomResult.Outcome.Exception)
                     {
                         Serilog.Log.Debug(callResult.exception, "MainWindow.TryToCloseOpenVPNDaemonAsync().LoginAsync() exception");
                     }
@@ -1475,7 +1475,7 @@ namespace SynoLix
                         Serilog.Log.Debug("MainWindow.TryToCloseOpenVPNDaemonAsync().LoginAsync() outcome: " + callResult.outcome.ToString());
                     }
                 }
-                else if (callResult.outcome == Common.CustomResult.Outcome.ErrorException)
+                else if (callResult.outcome == Common.CustomResult.Outcome.Exception)
                 {
                     Serilog.Log.Debug(callResult.exception, "MainWindow.TryToCloseOpenVPNDaemonAsync().Connect() exception");
                 }
@@ -1587,7 +1587,7 @@ namespace SynoLix
                     }
                     callResult.ResetState();
                     callResult = await ApiManager.I.DoesVpnHubSessionExistAsync(hubId);
-                    if (callResult.outcome == Common.CustomResult.Outcome.Ok || callResult.outcome == Common.CustomResult.Outcome.ErrorTimeout)
+                    if (callResult.outcome == Common.CustomResult.Outcome.Ok || callResult.outcome == Common.CustomResult.Outcome.TimedOut)
                     {
                         break;
                     }
@@ -1596,11 +1596,11 @@ namespace SynoLix
                 }
                 if (callResult.outcome != Common.CustomResult.Outcome.Ok)
                 {
-                    if (callResult.outcome == Common.CustomResult.Outcome.ErrorTimeout)
+                    if (callResult.outcome == Common.CustomResult.Outcome.TimedOut)
                     {
                         Common.I.ShowErrorMsg("Timeout reached while trying to fetch VPN hub sessions list");
                     }
-                    else if (callResult.outcome == Common.CustomResult.Outcome.ErrorException)
+                    else if (callResult.outcome == Common.CustomResult.Outcome.Exception)
                     {
                         Common.I.ShowErrorMsg("Unable to fetch VPN hub sessions list", callResult.exception);
                     }
@@ -2226,7 +2226,7 @@ namespace SynoLix
             {
                 serverTime = ((ServerInfo)callResult.resultObj).serverTime;
             }
-            else if (callResult.outcome == Common.CustomResult.Outcome.ErrorException)
+            else if (callResult.outcome == Common.CustomResult.Outcome.Exception)
             {
                 Serilog.Log.Debug(callResult.exception, "GetCurrentTimeAsync(), exception");
             }

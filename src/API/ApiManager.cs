@@ -135,7 +135,7 @@ namespace SynoLix.API
                     Log.Verbose($"ApiManager.GetServerTimeAsync(), response.Content: {responseContent}", responseContent);
 
                     result.resultObj = JsonConvert.DeserializeObject<ServerInfo>(responseContent);
-                    result.outcome = Common.CustomResult.Outcome.Successful;
+                    result.outcome = Common.CustomResult.Outcome.Ok;
                 }
             }
             catch (HttpRequestException httpException)
@@ -200,7 +200,7 @@ namespace SynoLix.API
 
                     if (hubRequest.success)
                     {
-                        result.outcome = Common.CustomResult.Outcome.Successful;
+                        result.outcome = Common.CustomResult.Outcome.Ok;
                         result.resultObj = hubRequest;
                     }
                 }
@@ -247,7 +247,7 @@ namespace SynoLix.API
             {
                 result = await GetHubUserInfoAsync(hubId);
 
-                if (result.outcome == Common.CustomResult.Outcome.Successful)
+                if (result.outcome == Common.CustomResult.Outcome.Ok)
                 {
                     userRequest = (UserRequestInfo)result.resultObj;
                     result.ResetState();
@@ -265,7 +265,7 @@ namespace SynoLix.API
                                     {
                                         result = await EnableVpnUserAsync(user.id);
 
-                                        if (result.outcome != Common.CustomResult.Outcome.Successful)
+                                        if (result.outcome != Common.CustomResult.Outcome.Ok)
                                         {
                                             return result;
                                         }
@@ -273,7 +273,7 @@ namespace SynoLix.API
                                     }
                                     else
                                     {
-                                        result.outcome = Common.CustomResult.Outcome.VpnUserDisabled;
+                                        result.outcome = Common.CustomResult.Outcome.ErrorVpnHubClientDisabled;
                                         return result;
                                     }
                                 }
@@ -318,7 +318,7 @@ namespace SynoLix.API
                                         {
                                             // We need to get our data here
                                             result.resultObj = (string)jsonResult["data"][user.id.ToString()][1]["open_vpn_config"]["content"];
-                                            result.outcome = Common.CustomResult.Outcome.Successful;
+                                            result.outcome = Common.CustomResult.Outcome.Ok;
                                             break;
                                         }
                                     }
@@ -334,7 +334,7 @@ namespace SynoLix.API
                         }
                         if (userExists == false)
                         {
-                            result.outcome = Common.CustomResult.Outcome.VpnUserDoesntExist;
+                            result.outcome = Common.CustomResult.Outcome.ErrorVpnHubClientAccess;
                         }
                     }
                 }                
@@ -419,7 +419,7 @@ namespace SynoLix.API
                                 {
                                     // We need to get our data here
                                     result.resultObj = (string)jsonResult["data"][hubId.ToString()][1]["open_vpn_config"]["content"];
-                                    result.outcome = Common.CustomResult.Outcome.Successful;
+                                    result.outcome = Common.CustomResult.Outcome.Ok;
                                     break;
                                 }
                             }
@@ -483,7 +483,7 @@ namespace SynoLix.API
 
                     if (userRequest.success)
                     {
-                        result.outcome = Common.CustomResult.Outcome.Successful;
+                        result.outcome = Common.CustomResult.Outcome.Ok;
                         result.resultObj = userRequest;
                     }
                 }
@@ -576,7 +576,7 @@ namespace SynoLix.API
                                 if (status.ToLower().Equals("completed"))
                                 {
                                     
-                                    result.outcome = Common.CustomResult.Outcome.Successful;
+                                    result.outcome = Common.CustomResult.Outcome.Ok;
                                     break;
                                 }
                             }
@@ -667,7 +667,7 @@ namespace SynoLix.API
                                 if (status.ToLower().Equals("completed"))
                                 {
 
-                                    result.outcome = Common.CustomResult.Outcome.Successful;
+                                    result.outcome = Common.CustomResult.Outcome.Ok;
                                     result.resultObj = true;
                                     break;
                                 }
@@ -762,7 +762,7 @@ namespace SynoLix.API
 
                                 if (status.ToLower().Equals("completed") && type.ToLower().Equals("vpn_sessions") && jsonResult["data"][hubId.ToString()][1]["vpn_sessions"] != null)
                                 {
-                                    result.outcome = Common.CustomResult.Outcome.Successful;
+                                    result.outcome = Common.CustomResult.Outcome.Ok;
                                     if (jsonResult["data"][hubId.ToString()][1]["vpn_sessions"].Count() > 0)
                                     {
                                         for (int i = 0; i < jsonResult["data"][hubId.ToString()][1]["vpn_sessions"].Count(); i++)
@@ -841,7 +841,7 @@ namespace SynoLix.API
                     if (request.success && request.meta.total == 1 && request.vpnHubs[0].id == hubId)
                     {
                         result.resultObj = request.vpnHubs[0];
-                        result.outcome = Common.CustomResult.Outcome.Successful;
+                        result.outcome = Common.CustomResult.Outcome.Ok;
                     }
                 }
             }
@@ -925,7 +925,7 @@ namespace SynoLix.API
                                     break;
                                 }
 
-                                result.outcome = Common.CustomResult.Outcome.Successful;
+                                result.outcome = Common.CustomResult.Outcome.Ok;
                                 result.resultObj = hubInfo;
                                 break;
                             }
@@ -1024,7 +1024,7 @@ namespace SynoLix.API
                                 if (routeRequest.hubRoutes.Count > 0)
                                 {
                                     result = await GetHubUserInfoAsync(hubId);
-                                    if (result.outcome == Common.CustomResult.Outcome.Successful)
+                                    if (result.outcome == Common.CustomResult.Outcome.Ok)
                                     {
                                         userRequest = (UserRequestInfo)result.resultObj;
                                         if (userRequest.success == false)
@@ -1061,7 +1061,7 @@ namespace SynoLix.API
                                 }
 
                                 result.resultObj = routeRequest;
-                                result.outcome = Common.CustomResult.Outcome.Successful;
+                                result.outcome = Common.CustomResult.Outcome.Ok;
                                 break;
                             }
                         }
@@ -1126,7 +1126,7 @@ namespace SynoLix.API
                     if (request.success && request.meta.total == 1)
                     {
                         result.resultObj = request;
-                        result.outcome = Common.CustomResult.Outcome.Successful;
+                        result.outcome = Common.CustomResult.Outcome.Ok;
                     }
                 }
             }
@@ -1195,7 +1195,7 @@ namespace SynoLix.API
                         {
                             // Success!
                             result.resultObj = info;
-                            result.outcome = Common.CustomResult.Outcome.Successful;
+                            result.outcome = Common.CustomResult.Outcome.Ok;
                         }
                     }
                     else // Account is not validated
@@ -1287,7 +1287,7 @@ namespace SynoLix.API
                     if (request.success == true)
                     {
                         result.resultObj = request.company.remainingData;
-                        result.outcome = Common.CustomResult.Outcome.Successful;
+                        result.outcome = Common.CustomResult.Outcome.Ok;
                     }
                 }
             }
@@ -1334,7 +1334,7 @@ namespace SynoLix.API
 
                 if (response.IsSuccessStatusCode)
                 {
-                    result.outcome = Common.CustomResult.Outcome.Successful;
+                    result.outcome = Common.CustomResult.Outcome.Ok;
                 }
             }
             catch (HttpRequestException httpException)

@@ -103,7 +103,7 @@ namespace SynoLix.OpenVPN
 
                 if (IsConnected())
                 {
-                    result.outcome = ResultStatus.Success;
+                    result.outcome = ResultStatus.Ok;
 
                     // cache host and port
                     _hostName = host;
@@ -176,7 +176,7 @@ namespace SynoLix.OpenVPN
                     if (output.Contains(expectedStr))
                     {
                         // set the resulting is success
-                        result.outcome = ResultStatus.Success;
+                        result.outcome = ResultStatus.Ok;
 
                         // cache password
                         _password = pass;
@@ -245,7 +245,7 @@ namespace SynoLix.OpenVPN
 
                 if (output.Contains(expectedStr))
                 {
-                    result.outcome = ResultStatus.Success;
+                    result.outcome = ResultStatus.Ok;
                 }
             }
             catch (Exception e)
@@ -287,7 +287,7 @@ namespace SynoLix.OpenVPN
 
                 if (!IsConnected())
                 {
-                    result.outcome = ResultStatus.InvalidCall;
+                    result.outcome = ResultStatus.ErrorVpnConnectionInfo;
                     return result;
                 }
 
@@ -380,7 +380,7 @@ namespace SynoLix.OpenVPN
                         _connectionInfo.description = string.Empty;
                     }
 
-                    result.outcome = ResultStatus.Success;
+                    result.outcome = ResultStatus.Ok;
 
                     result.resultObj = _connectionInfo;
 

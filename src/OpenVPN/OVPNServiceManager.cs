@@ -56,7 +56,7 @@ namespace SynoLix.OpenVPN
                         _client.ReadMode = PipeTransmissionMode.Message;
                     }
 
-                    result.outcome = ResultStatus.Success;
+                    result.outcome = ResultStatus.Ok;
 
                     return result;
                 }
@@ -71,7 +71,7 @@ namespace SynoLix.OpenVPN
                         _client.ReadMode = PipeTransmissionMode.Message;
                     }
 
-                    result.outcome = ResultStatus.Success;
+                    result.outcome = ResultStatus.Ok;
 
                     return result;
                 }
@@ -166,7 +166,7 @@ namespace SynoLix.OpenVPN
                         {
                             result.resultObj = Convert.ToInt32(tokens[1], 16);
 
-                            result.outcome = ResultStatus.Success;
+                            result.outcome = ResultStatus.Ok;
                         }
                     }
                 }

@@ -20,7 +20,7 @@ namespace SynoLix.Tests
             using OpenVpnPeers peers = new OpenVpnPeers();
 
             await ConnectAsync(peers);
-            Assert.Equal(CustomResult.Outcome.ErrorTimeout, (await OVPNDaemonManager.I.LoginAsync("wrong password")).outcome);
+            Assert.Equal(CustomResult.Outcome.TimedOut, (await OVPNDaemonManager.I.LoginAsync("wrong password")).outcome);
 
             // a refused login takes a new management connection, as MainWindow retries it
             await ConnectAsync(peers);
