@@ -6,7 +6,6 @@ namespace SynoLix.OpenVPN
     using System.Threading;
     using System.Threading.Tasks;
     using static SynoLix.Common;
-    using ResultStatus = SynoLix.Common.CustomResult.Outcome;
 
     /// <summary>
     /// OVPNDaemonManager provides a context manager (singleton) to interact with the OpenVPN daemon
@@ -80,7 +79,7 @@ namespace SynoLix.OpenVPN
         {
             // set default results
             CustomResult result = new CustomResult();
-            result.outcome = ResultStatus.TimedOut;
+            result.outcome = CustomResult.Outcome.TimedOut;
 
             try
             {
@@ -103,7 +102,7 @@ namespace SynoLix.OpenVPN
 
                 if (IsConnected())
                 {
-                    result.outcome = ResultStatus.Ok;
+                    result.outcome = CustomResult.Outcome.Ok;
 
                     // cache host and port
                     _hostName = host;
@@ -112,7 +111,7 @@ namespace SynoLix.OpenVPN
             }
             catch (Exception e)
             {
-                result.outcome = ResultStatus.Exception;
+                result.outcome = CustomResult.Outcome.Exception;
                 result.exception = e;
             }
 
@@ -134,7 +133,7 @@ namespace SynoLix.OpenVPN
             string expectedStr = string.Empty;
             string output = string.Empty;
 
-            result.outcome = ResultStatus.TimedOut;
+            result.outcome = CustomResult.Outcome.TimedOut;
 
             Serilog.Log.Verbose($"OVPNDaemonManager.LoginAsync(): waiting for password prompt with a timeout value of {timeout} ms, attempt #1");
 
@@ -176,7 +175,7 @@ namespace SynoLix.OpenVPN
                     if (output.Contains(expectedStr))
                     {
                         // set the resulting is success
-                        result.outcome = ResultStatus.Ok;
+                        result.outcome = CustomResult.Outcome.Ok;
 
                         // cache password
                         _password = pass;
@@ -208,7 +207,7 @@ namespace SynoLix.OpenVPN
             }
             catch (Exception e)
             {
-                result.outcome = ResultStatus.Exception;
+                result.outcome = CustomResult.Outcome.Exception;
                 result.exception = e;
             }
 
@@ -228,7 +227,7 @@ namespace SynoLix.OpenVPN
             string expectedStr = string.Empty;
             string output = string.Empty;
 
-            result.outcome = ResultStatus.TimedOut;
+            result.outcome = CustomResult.Outcome.TimedOut;
 
             Serilog.Log.Verbose($"OVPNDaemonManager.ExitDaemonAsync(): sending SIGTERM with a timeout value of {timeout} ms");
 
@@ -245,12 +244,12 @@ namespace SynoLix.OpenVPN
 
                 if (output.Contains(expectedStr))
                 {
-                    result.outcome = ResultStatus.Ok;
+                    result.outcome = CustomResult.Outcome.Ok;
                 }
             }
             catch (Exception e)
             {
-                result.outcome = ResultStatus.Exception;
+                result.outcome = CustomResult.Outcome.Exception;
                 result.exception = e;
             }
             finally
@@ -279,7 +278,7 @@ namespace SynoLix.OpenVPN
             string[] tokens = new string[1];
 
             // for quick exit from cache request
-            result.outcome = ResultStatus.TimedOut;
+            result.outcome = CustomResult.Outcome.TimedOut;
 
             try
             {
@@ -287,7 +286,7 @@ namespace SynoLix.OpenVPN
 
                 if (!IsConnected())
                 {
-                    result.outcome = ResultStatus.ErrorVpnConnectionInfo;
+                    result.outcome = CustomResult.Outcome.ErrorVpnConnectionInfo;
                     return result;
                 }
 
@@ -380,7 +379,7 @@ namespace SynoLix.OpenVPN
                         _connectionInfo.description = string.Empty;
                     }
 
-                    result.outcome = ResultStatus.Ok;
+                    result.outcome = CustomResult.Outcome.Ok;
 
                     result.resultObj = _connectionInfo;
 
@@ -389,7 +388,7 @@ namespace SynoLix.OpenVPN
             }
             catch (Exception e)
             {
-                result.outcome = ResultStatus.Exception;
+                result.outcome = CustomResult.Outcome.Exception;
                 result.exception = e;
             }
             finally

@@ -6,7 +6,6 @@ namespace SynoLix.OpenVPN
     using System.Threading;
     using System.Threading.Tasks;
     using static SynoLix.Common;
-    using ResultStatus = SynoLix.Common.CustomResult.Outcome;
 
     /// <summary>
     /// Provides an interface the OpenVPN service
@@ -44,7 +43,7 @@ namespace SynoLix.OpenVPN
         {
             // set default results
             CustomResult result = new CustomResult();
-            result.outcome = ResultStatus.TimedOut;
+            result.outcome = CustomResult.Outcome.TimedOut;
 
             try
             {
@@ -56,7 +55,7 @@ namespace SynoLix.OpenVPN
                         _client.ReadMode = PipeTransmissionMode.Message;
                     }
 
-                    result.outcome = ResultStatus.Ok;
+                    result.outcome = CustomResult.Outcome.Ok;
 
                     return result;
                 }
@@ -71,14 +70,14 @@ namespace SynoLix.OpenVPN
                         _client.ReadMode = PipeTransmissionMode.Message;
                     }
 
-                    result.outcome = ResultStatus.Ok;
+                    result.outcome = CustomResult.Outcome.Ok;
 
                     return result;
                 }
             }
             catch (Exception e)
             {
-                result.outcome = ResultStatus.Exception;
+                result.outcome = CustomResult.Outcome.Exception;
                 result.exception = e;
             }
 
@@ -115,7 +114,7 @@ namespace SynoLix.OpenVPN
             int numChars = 0;
             string reply = string.Empty;
 
-            result.outcome = ResultStatus.TimedOut;
+            result.outcome = CustomResult.Outcome.TimedOut;
 
             // refresh cancellation token, cancelled after the timeout
             _cancelTokenSource = new CancellationTokenSource(timeout);
@@ -166,7 +165,7 @@ namespace SynoLix.OpenVPN
                         {
                             result.resultObj = Convert.ToInt32(tokens[1], 16);
 
-                            result.outcome = ResultStatus.Ok;
+                            result.outcome = CustomResult.Outcome.Ok;
                         }
                     }
                 }
@@ -177,7 +176,7 @@ namespace SynoLix.OpenVPN
             }
             catch (Exception e)
             {
-                result.outcome = ResultStatus.Exception;
+                result.outcome = CustomResult.Outcome.Exception;
                 result.exception = e;
             }
 
