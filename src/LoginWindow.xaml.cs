@@ -132,7 +132,7 @@ namespace SynoLix
 
         private void SetLoadingState(bool state, bool showLoginTimer = true)
         {
-            vcButtonLogin.IsEnabled = state ? false : true;
+            vcButtonLogin.IsEnabled = !state;
             if (state)
             {
                 vcGridLoading.Visibility = Visibility.Visible;
