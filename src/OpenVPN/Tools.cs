@@ -19,30 +19,33 @@ namespace SynoLix.OpenVPN
             string path = string.Empty;
 
             RegistryKey key = null;
+            RegistryKey baseKey = null;
             try
             {
                 // first try 64bit registry view
-                key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                key = key.OpenSubKey(@"SOFTWARE\OpenVPN");
+                baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                key = baseKey.OpenSubKey(@"SOFTWARE\OpenVPN");
                 if (key != null)
                 {
                     path = System.IO.Path.GetDirectoryName(key.GetValue("exe_path").ToString());
                 }
                 else
                 {
-                    key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-                    key = key.OpenSubKey(@"SOFTWARE\OpenVPN");
+                    baseKey.Close();
+                    baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                    key = baseKey.OpenSubKey(@"SOFTWARE\OpenVPN");
                     if (key != null)
                     {
                         path = System.IO.Path.GetDirectoryName(key.GetValue("exe_path").ToString());
                     }
                 }
-                if (key != null)
-                {
-                    key.Close();
-                }
             }
             catch { }
+            finally
+            {
+                key?.Close();
+                baseKey?.Close();
+            }
 
             return path;
         }
@@ -57,7 +60,7 @@ namespace SynoLix.OpenVPN
         public static string ExtractVpnProtocol(string vpnConfig, string ip, string port)
         {
             string protocol = string.Empty;
-            string findme = "remote " + ip + " " + port;
+            string findme = "remote " + ip + " " + port + " ";
             string[] lines;
             string tag = string.Empty;
 
@@ -84,7 +87,7 @@ namespace SynoLix.OpenVPN
                     }
                     else if (address.AddressFamily == AddressFamily.InterNetworkV6)
                     {
-                        if (ip.Contains(':') && ip.Length > 15)
+                        if (ip.Contains(':'))
                         {
                             // best-effort determination it is a valid formed IPv6
                             tag = "v6";
