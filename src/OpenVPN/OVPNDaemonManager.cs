@@ -83,9 +83,9 @@ namespace SynoLix.OpenVPN
 
             try
             {
-                if (IsConnected())
+                if (_client != null)
                 {
-                    Serilog.Log.Verbose("OVPNDaemonManager.Connect(): connected, disconnecting");
+                    Serilog.Log.Verbose("OVPNDaemonManager.Connect(): a client exists, disconnecting it");
                     Disconnect();
                 }
 
@@ -334,6 +334,7 @@ namespace SynoLix.OpenVPN
                             break;
                         case "WAIT":
                             _connectionInfo.status = ConnectionStatus.Wait;
+                            _connectionInfo.description = description;
                             break;
                         case "AUTH":
                             _connectionInfo.status = ConnectionStatus.Auth;

@@ -26,10 +26,21 @@ namespace SynoLix.Tests
             await ConnectAsync(peers);
             Assert.Equal(CustomResult.Outcome.Ok, (await OVPNDaemonManager.I.LoginAsync(OpenVpnPeers.Password)).outcome);
 
-            ConnectionInfo info = await WaitForConnectedAsync();
+            ConnectionInfo info = await WaitForStatusAsync(ConnectionStatus.Connected);
             Assert.Equal("127.0.0.1", info.remoteIpAddress);
             Assert.Equal(peers.PeerPort.ToString(), info.remotePort);
             Assert.Equal("UDPv4", Tools.ExtractVpnProtocol(peers.Config, info.remoteIpAddress, info.remotePort));
+        }
+
+        [Fact]
+        public async Task WaitAfterARestartReportsNoStaleReason()
+        {
+            using OpenVpnPeers peers = new OpenVpnPeers(peerAnswers: false);
+            await ConnectAsync(peers);
+            Assert.Equal(CustomResult.Outcome.Ok, (await OVPNDaemonManager.I.LoginAsync(OpenVpnPeers.Password)).outcome);
+
+            Assert.Equal("tls-error", (await WaitForStatusAsync(ConnectionStatus.Reconnecting)).description);
+            Assert.Equal(string.Empty, (await WaitForStatusAsync(ConnectionStatus.Wait)).description);
         }
 
         [Fact]
@@ -100,19 +111,19 @@ namespace SynoLix.Tests
         }
 
         // polls the state as MainWindow does while it connects
-        private static async Task<ConnectionInfo> WaitForConnectedAsync()
+        private static async Task<ConnectionInfo> WaitForStatusAsync(ConnectionStatus status)
         {
             Stopwatch watch = Stopwatch.StartNew();
             while (watch.Elapsed < TimeSpan.FromSeconds(30))
             {
                 CustomResult result = await OVPNDaemonManager.I.GetVpnConnectionInfoAsync();
-                if (result.outcome == CustomResult.Outcome.Ok && ((ConnectionInfo)result.resultObj!).status == ConnectionStatus.Connected)
+                if (result.outcome == CustomResult.Outcome.Ok && ((ConnectionInfo)result.resultObj!).status == status)
                 {
                     return (ConnectionInfo)result.resultObj;
                 }
-                await Task.Delay(500);
+                await Task.Delay(200);
             }
-            throw new TimeoutException("openvpn did not report CONNECTED");
+            throw new TimeoutException($"openvpn did not report {status}");
         }
     }
 }
