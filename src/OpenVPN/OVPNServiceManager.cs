@@ -12,8 +12,8 @@ namespace SynoLix.OpenVPN
     /// </summary>
     public class OVPNServiceManager
     {
-        private static NamedPipeClientStream _client;
-        private static CancellationTokenSource _cancelTokenSource;
+        private NamedPipeClientStream _client;
+        private CancellationTokenSource _cancelTokenSource;
 
 
         /// <summary>
