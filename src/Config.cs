@@ -105,6 +105,7 @@ namespace SynoLix
             {
                 Common.I.ShowErrorMsg("Unable to create configuration file. Exiting");
                 App.Current.Shutdown();
+                return;
             }
             StreamReader configReader = new StreamReader(configPath);
             readXml = configReader.ReadToEnd();
@@ -281,6 +282,7 @@ namespace SynoLix
             {
                 Common.I.ShowErrorMsg("Unable to create configuration file. Exiting");
                 App.Current.Shutdown();
+                return;
             }
             StreamReader configReader = new StreamReader(configPath);
             readXml = configReader.ReadToEnd();
@@ -407,6 +409,12 @@ namespace SynoLix
                         navOld.MoveToFirstChild();
                         navOld.SetValue(iterOld.Current!.Value);
                     }
+                }
+                // the quick hub flag is an attribute, not a text node
+                navOld = xPathDoc.CreateNavigator().SelectSingleNode("/config/autoconnect/hubId/@quickHub");
+                if (navOld != null)
+                {
+                    xmlDoc.SelectSingleNode("/config/autoconnect")["hubId"]!.SetAttribute("quickHub", navOld.Value);
                 }
                 xmlDoc.Save(configPath);
             }
