@@ -121,56 +121,59 @@ namespace SynoLix.Auth
             httpServer.Prefixes.Add(redirectUri);
             httpServer.Start();
 
-            this.InitOidcClient(redirectUri);
-
-            var authState = await _oidcClient.PrepareLoginAsync(null, _cancelTokenSource.Token);
-
-            Process.Start(new ProcessStartInfo(authState.StartUrl)
+            try
             {
-                UseShellExecute = true,
-            });
+                this.InitOidcClient(redirectUri);
 
-            var res = httpServer.BeginGetContext(ListenerCallback, httpServer);
+                var authState = await _oidcClient.PrepareLoginAsync(null, _cancelTokenSource.Token);
 
-            stopwatch.Start();
-            // Waiting for HTTP request
-            while ((stopwatch.Elapsed.TotalSeconds < timeout) && (res.IsCompleted == false) && (_cancelTokenSource.Token.IsCancellationRequested == false))
-            {
-                await Task.Delay(100, _cancelTokenSource.Token);
+                Process.Start(new ProcessStartInfo(authState.StartUrl)
+                {
+                    UseShellExecute = true,
+                });
+
+                _httpContext = null;
+                var res = httpServer.BeginGetContext(ListenerCallback, httpServer);
+
+                stopwatch.Start();
+                // Waiting for HTTP request, and for the callback to take it
+                while ((stopwatch.Elapsed.TotalSeconds < timeout) && (res.IsCompleted == false || _httpContext == null) && (_cancelTokenSource.Token.IsCancellationRequested == false))
+                {
+                    await Task.Delay(100, _cancelTokenSource.Token);
+                }
+
+                if (_cancelTokenSource.Token.IsCancellationRequested)
+                {
+                    throw (new TaskCanceledException());
+                }
+                else if (res.IsCompleted == false)
+                {
+                    throw new TimeoutException();
+                }
+
+                if (_httpContext == null)
+                {
+                    throw (new TaskCanceledException());
+                }
+
+                // Sends an HTTP response to the browser.
+                var response = _httpContext.Response;
+                var responseOutput = response.OutputStream;
+                var buffer = Encoding.UTF8.GetBytes(_responseString);
+
+                response.ContentLength64 = buffer.Length;
+                await responseOutput.WriteAsync(buffer, 0, buffer.Length);
+                responseOutput.Close();
+
+                _loginResult = await _oidcClient.ProcessResponseAsync(_httpContext.Request.Url!.Query, authState);
+
+                // トークンをファイルに保存
+                SetAuthInfo(_loginResult);
             }
-
-            if (_cancelTokenSource.Token.IsCancellationRequested)
+            finally
             {
                 httpServer.Close();
-                throw (new TaskCanceledException());
             }
-            else if (res.IsCompleted == false)
-            {
-                httpServer.Close();
-                throw new TimeoutException();
-            }
-
-            if (_httpContext == null)
-            {
-                httpServer.Close();
-                throw (new TaskCanceledException());
-            }
-
-            // Sends an HTTP response to the browser.
-            var response = _httpContext.Response;
-            var responseOutput = response.OutputStream;
-            var buffer = Encoding.UTF8.GetBytes(_responseString);
-
-            response.ContentLength64 = buffer.Length;
-            await responseOutput.WriteAsync(buffer, 0, buffer.Length);
-            responseOutput.Close();
-
-            _loginResult = await _oidcClient.ProcessResponseAsync(_httpContext.Request.Url!.Query, authState);
-
-            // トークンをファイルに保存
-            SetAuthInfo(_loginResult);
-
-            httpServer.Close();
 
             return GetAuthInfo();
         }
@@ -205,7 +208,10 @@ namespace SynoLix.Auth
             _authInfo.authenticationTime = loginResult.AuthenticationTime;
             _authInfo.isError = loginResult.IsError;
 
-            Config.I.SaveLoginInfo(_authInfo.accessToken, _authInfo.refreshToken);
+            if (!loginResult.IsError)
+            {
+                Config.I.SaveLoginInfo(_authInfo.accessToken, _authInfo.refreshToken);
+            }
         }
 
         /// <summary>
@@ -258,6 +264,8 @@ namespace SynoLix.Auth
                 _authInfo.accessToken = response.AccessToken;
                 _authInfo.refreshToken = response.RefreshToken;
                 _authInfo.accessTokenExpiration = response.AccessTokenExpiration;
+                _authInfo.isError = false;
+                _authInfo.error = string.Empty;
 
                 // toikenを設定ファイルに保存
                 Config.I.SaveLoginInfo(_authInfo.accessToken, _authInfo.refreshToken);
