@@ -325,7 +325,7 @@ namespace SynoLix.API
                                 }
                                 watch.Stop();
 
-                                if (watch.ElapsedMilliseconds > waitTimeout)
+                                if (watch.ElapsedMilliseconds > waitTimeout && result.outcome != Common.CustomResult.Outcome.Ok)
                                 {
                                     result.outcome = Common.CustomResult.Outcome.TimedOut;
                                 }
@@ -426,7 +426,7 @@ namespace SynoLix.API
                         }
                         watch.Stop();
 
-                        if (watch.ElapsedMilliseconds > waitTimeout)
+                        if (watch.ElapsedMilliseconds > waitTimeout && result.outcome != Common.CustomResult.Outcome.Ok)
                         {
                             result.outcome = Common.CustomResult.Outcome.TimedOut;
                         }
@@ -583,7 +583,7 @@ namespace SynoLix.API
                         }
                         watch.Stop();
 
-                        if (watch.ElapsedMilliseconds > waitTimeout)
+                        if (watch.ElapsedMilliseconds > waitTimeout && result.outcome != Common.CustomResult.Outcome.Ok)
                         {
                             result.outcome = Common.CustomResult.Outcome.TimedOut;
                         }
@@ -675,7 +675,7 @@ namespace SynoLix.API
                         }
                         watch.Stop();
 
-                        if (watch.ElapsedMilliseconds > waitTimeout)
+                        if (watch.ElapsedMilliseconds > waitTimeout && result.outcome != Common.CustomResult.Outcome.Ok)
                         {
                             result.outcome = Common.CustomResult.Outcome.TimedOut;
                         }
@@ -782,7 +782,7 @@ namespace SynoLix.API
                         }
                         watch.Stop();
 
-                        if (watch.ElapsedMilliseconds > waitTimeout)
+                        if (watch.ElapsedMilliseconds > waitTimeout && result.outcome != Common.CustomResult.Outcome.Ok)
                         {
                             result.outcome = Common.CustomResult.Outcome.TimedOut;
                         }
@@ -932,7 +932,7 @@ namespace SynoLix.API
                         }
                         watch.Stop();
 
-                        if (watch.ElapsedMilliseconds > waitTimeout)
+                        if (watch.ElapsedMilliseconds > waitTimeout && result.outcome != Common.CustomResult.Outcome.Ok)
                         {
                             result.outcome = Common.CustomResult.Outcome.TimedOut;
                         }
@@ -1033,6 +1033,10 @@ namespace SynoLix.API
                                             break;
                                         }
                                     }
+                                    else
+                                    {
+                                        break;
+                                    }
                                 }
 
                                 // Build the list of connected clients, which we'll determine via the route state
@@ -1067,7 +1071,7 @@ namespace SynoLix.API
                         }
                         watch.Stop();
 
-                        if (watch.ElapsedMilliseconds > waitTimeout)
+                        if (watch.ElapsedMilliseconds > waitTimeout && result.outcome != Common.CustomResult.Outcome.Ok)
                         {
                             result.outcome = Common.CustomResult.Outcome.TimedOut;
                         }
@@ -1445,6 +1449,7 @@ namespace SynoLix.API
                         if (await Authorize.I.RefreshTokensAsync() == true)
                         {
                             // Resend based on new token
+                            response.Dispose();
                             request = this.SetAuthToken(request);
                             response = await base.SendAsync(request, cancellationToken);
                         }
