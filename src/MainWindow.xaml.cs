@@ -896,7 +896,7 @@ namespace SynoLix
             string ovpnMngPass = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
             string ovpnLogArgs = string.Empty;
             long dataRemainingByteCount = -1;
-            OVPNServiceManager serviceManager = new OVPNServiceManager("openvpn\\service");
+            using OVPNServiceManager serviceManager = new OVPNServiceManager("openvpn\\service");
             Common.CustomResult vpnConfigResult = new Common.CustomResult();
             Common.CustomResult callResult = new Common.CustomResult();
             Stopwatch watch = new Stopwatch();
@@ -1386,7 +1386,6 @@ namespace SynoLix
             {
                 await DisconnectFromCurrentVpnHubAsync(true);
             }
-            serviceManager.Dispose();
             return result;
         }
         /**
@@ -1511,7 +1510,8 @@ namespace SynoLix
                     }
                     catch (Exception ex)
                     {
-
+                        Serilog.Log.Debug(ex, "MainWindow.DisconnectFromCurrentVpnHubAsync() exception");
+                        result = await Common.I.TaskKillProcessByNameAsync("openvpn");
                     }
                 }
             }
@@ -1533,7 +1533,8 @@ namespace SynoLix
                     }
                     catch (Exception ex)
                     {
-
+                        Serilog.Log.Debug(ex, "MainWindow.DisconnectFromCurrentVpnHubAsync() exception");
+                        result = await Common.I.TaskKillProcessByPidAsync(Config.I.autoconnectLastPid);
                     }
                 }
             }
@@ -1617,6 +1618,7 @@ namespace SynoLix
                     if (callResult.resultObj == null)
                     {
                         Common.I.ShowErrorMsg("Unknown error occurred while trying to fetch VPN hub sessions list");
+                        ToggleInactiveListSwitchWithoutEvent(hubId, false);
                         SetLoadingState(false);
                         return;
                     }
@@ -2494,7 +2496,7 @@ namespace SynoLix
                         }
                     }
                     vcTextBlockDetailsCreatedAt.Text = hub.createdAt.ToLocalTime().ToString();
-                    if (hubRequestInfo.hubInfo.startedAt > 0)
+                    if (hubRequestInfo != null && hubRequestInfo.hubInfo.startedAt > 0)
                     {
                         vcTextBlockDetailsOnlineSince.Text = DateTimeOffset.FromUnixTimeSeconds(hubRequestInfo.hubInfo.startedAt).DateTime.ToLocalTime().ToString();
                     }
@@ -2522,6 +2524,7 @@ namespace SynoLix
                         {
                             vcTextBlockDetailsProtocol.Text = _session.vpnConnectionStatus.protocol;
                         }
+                        OVPNDaemonManager.I.TransferInfoUpdated -= OnTransferInfoUpdated;
                         OVPNDaemonManager.I.TransferInfoUpdated += OnTransferInfoUpdated;
                         ShowHubDetailsConnStats(true);
                     }

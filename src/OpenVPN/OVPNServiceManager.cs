@@ -10,7 +10,7 @@ namespace SynoLix.OpenVPN
     /// <summary>
     /// Provides an interface the OpenVPN service
     /// </summary>
-    public class OVPNServiceManager
+    public class OVPNServiceManager : IDisposable
     {
         private NamedPipeClientStream _client;
         private CancellationTokenSource _cancelTokenSource;
